@@ -53,6 +53,16 @@ public class PluginTests
 
     static int[] ActiveHands() => Enumerable.Range(0, 6).Where(i => WeaponMakerScript.bluetc.transform.GetChild(i).gameObject.activeSelf).ToArray();
 
+    // Destroyed, and out of the four collections that MakeGun fills.
+    static void AssertTornDown(GameObject gun)
+    {
+        Assert.True(gun == null);
+        Assert.DoesNotContain(gun, GunControl.Instance.slots[0]);
+        Assert.DoesNotContain(gun, GunControl.Instance.allWeapons);
+        Assert.False(GunControl.Instance.slotDict.ContainsKey(gun));
+        Assert.False(StyleHUD.Instance.weaponFreshness.ContainsKey(gun));
+    }
+
     static void RecordLateUpdate(Revolver __instance, bool __runOriginal) => lateUpdates.Add((__instance, __runOriginal));
 
     [Fact]
@@ -149,11 +159,7 @@ public class PluginTests
         var gc = GunControl.Instance;
         var old = WeaponMakerScript.bluetc;
         Play("set Revolvers slot position=0", "frames 2");
-        Assert.True(old == null);
-        Assert.DoesNotContain(old, gc.slots[0]);
-        Assert.DoesNotContain(old, gc.allWeapons);
-        Assert.False(gc.slotDict.ContainsKey(old));
-        Assert.False(StyleHUD.Instance.weaponFreshness.ContainsKey(old));
+        AssertTornDown(old);
         Assert.Equal(4, gc.slots[0].Count);
         Assert.Equal(0, gc.slots[0].IndexOf(WeaponMakerScript.bluetc));
     }
@@ -165,11 +171,8 @@ public class PluginTests
         var gc = GunControl.Instance;
         var old = WeaponMakerScript.bluetc;
         Play("set Mod enabled=false", "frames 1");
-        Assert.True(old == null);
+        AssertTornDown(old);
         Assert.Equal(3, gc.slots[0].Count);
-        Assert.Equal(3, gc.allWeapons.Count);
-        Assert.Equal(3, gc.slotDict.Count);
-        Assert.Equal(3, StyleHUD.Instance.weaponFreshness.Count);
         Play("set Mod enabled=true", "frames 2");
         Assert.Equal(3, gc.slots[0].IndexOf(WeaponMakerScript.bluetc));
         Assert.Equal(4, gc.allWeapons.Count);
