@@ -117,7 +117,7 @@ namespace BringBackDualGun
 
                 // Lists every asset name in the bundle to the log, which shows the exact paths
                 // FetchFromBundle has to match.
-                for (int i = 0; i < tcbundle.GetAllAssetNames().Length; i++)
+                for (int i = 0; tcbundle != null && i < tcbundle.GetAllAssetNames().Length; i++)
                 {
                     Log(tcbundle.GetAllAssetNames()[i].ToString(), 1);
                 }
@@ -163,8 +163,8 @@ namespace BringBackDualGun
                     {
                         int slot = 1;
                         // forceNoHold is raised once when the gun becomes active and lowered once
-                        // when it goes inactive; canswitchstate pairs the two so the counter never
-                        // drifts by more than one.
+                        // when it goes inactive or is torn down; canswitchstate pairs the two so the
+                        // counter never drifts by more than one.
                         if (bluetc.activeSelf && canswitchstate)
                         {
                             FistControl.Instance.forceNoHold += 1;
@@ -241,6 +241,11 @@ namespace BringBackDualGun
                             GunControl.Instance.allWeapons.Remove(bluetc);
                             GunControl.Instance.slotDict.Remove(bluetc);
                             StyleHUD.Instance.weaponFreshness.Remove(bluetc);
+                            if (!canswitchstate)
+                            {
+                                FistControl.Instance.forceNoHold -= 1;
+                                canswitchstate = true;
+                            }
                             Destroy(bluetc);
                         }
                     }
@@ -256,6 +261,11 @@ namespace BringBackDualGun
                         GunControl.Instance.allWeapons.Remove(bluetc);
                         GunControl.Instance.slotDict.Remove(bluetc);
                         StyleHUD.Instance.weaponFreshness.Remove(bluetc);
+                        if (!canswitchstate)
+                        {
+                            FistControl.Instance.forceNoHold -= 1;
+                            canswitchstate = true;
+                        }
                         Destroy(bluetc);
                     }
                 }

@@ -104,7 +104,6 @@ public class PluginTests
             example.StandardInput.Close();
             var output = example.StandardOutput.ReadToEnd();
             example.WaitForExit();
-            Assert.Contains("NullReferenceException", output);
             Assert.Contains("HUD: Bring Back Dual gun mod failed to load.", output);
         }
         Directory.Delete(folder, true);
@@ -150,6 +149,14 @@ public class PluginTests
         Assert.Equal(1, FistControl.Instance.forceNoHold);
         Play("switch 1", "frames 1");
         Assert.Equal(0, FistControl.Instance.forceNoHold);
+
+        // Torn down while held, it lets the fist hold again.
+        foreach (var teardown in new[] { "set Mod enabled=false", "set Revolvers slot position=0" })
+        {
+            Hold();
+            Play(teardown, "frames 1");
+            Assert.Equal(0, FistControl.Instance.forceNoHold);
+        }
     }
 
     [Fact]
