@@ -101,7 +101,7 @@ public class Session
         foreach (Transform weapon in gc.transform)
             if (!gc.slots[0].Contains(weapon.gameObject))
                 Console.WriteLine($"copy {weapon.name}: {weapon.Cast<Transform>().Prepend(weapon).Count(t => t.gameObject.activeSelf && t.GetComponent<Revolver>())} active revolvers");
-        var dual = WeaponMakerScript.bluetc;
+        var dual = WeaponMakerScript.dualgun;
         if (dual)
             Console.WriteLine($"dual revolver: slotDict {gc.slotDict[dual]}, weaponFreshness {StyleHUD.Instance.weaponFreshness[dual]}, {(dual.activeSelf ? "active" : "inactive")}");
         Console.WriteLine($"forceNoHold {FistControl.Instance.forceNoHold}, rev1charge {WeaponCharges.Instance.rev1charge}, rev2charge {WeaponCharges.Instance.rev2charge}");

@@ -96,7 +96,7 @@ namespace BringBackDualGun
             else if (type == 3)
                 Debug.LogError(log);
         }
-        public static GameObject bluetc;
+        public static GameObject dualgun;
         public static GameObject greentc;
 
         public void Awake()
@@ -157,21 +157,21 @@ namespace BringBackDualGun
                 {
                     // MakeGun returns null until GunControl and StyleHUD exist and are enabled, so
                     // this retries every frame until it succeeds.
-                    if (bluetc == null)
-                        bluetc = MakeGun();
+                    if (dualgun == null)
+                        dualgun = MakeGun();
                     else
                     {
                         int slot = 1;
                         // forceNoHold is raised once when the gun becomes active and lowered once
                         // when it goes inactive or is torn down; canswitchstate pairs the two so the
                         // counter never drifts by more than one.
-                        if (bluetc.activeSelf && canswitchstate)
+                        if (dualgun.activeSelf && canswitchstate)
                         {
                             FistControl.Instance.forceNoHold += 1;
                             Debug.Log("added one forcenohold");
                             canswitchstate = false;
                         }
-                        if (!bluetc.activeSelf && !canswitchstate)
+                        if (!dualgun.activeSelf && !canswitchstate)
                         {
                             FistControl.Instance.forceNoHold -= 1;
                             Debug.Log("removed one forcenohold");
@@ -182,40 +182,40 @@ namespace BringBackDualGun
                         // per hand is kept active.
                         if (lrevtype.Value == GunType.Pierce)
                         {
-                            bluetc.transform.GetChild(1).gameObject.SetActive(true);
-                            bluetc.transform.GetChild(3).gameObject.SetActive(false);
-                            bluetc.transform.GetChild(5).gameObject.SetActive(false);
+                            dualgun.transform.GetChild(1).gameObject.SetActive(true);
+                            dualgun.transform.GetChild(3).gameObject.SetActive(false);
+                            dualgun.transform.GetChild(5).gameObject.SetActive(false);
                         }
                         if (lrevtype.Value == GunType.Marksman)
                         {
-                            bluetc.transform.GetChild(1).gameObject.SetActive(false);
-                            bluetc.transform.GetChild(3).gameObject.SetActive(true);
-                            bluetc.transform.GetChild(5).gameObject.SetActive(false);
+                            dualgun.transform.GetChild(1).gameObject.SetActive(false);
+                            dualgun.transform.GetChild(3).gameObject.SetActive(true);
+                            dualgun.transform.GetChild(5).gameObject.SetActive(false);
                         }
                         if (lrevtype.Value == GunType.Sharpshooter)
                         {
-                            bluetc.transform.GetChild(1).gameObject.SetActive(false);
-                            bluetc.transform.GetChild(3).gameObject.SetActive(false);
-                            bluetc.transform.GetChild(5).gameObject.SetActive(true);
+                            dualgun.transform.GetChild(1).gameObject.SetActive(false);
+                            dualgun.transform.GetChild(3).gameObject.SetActive(false);
+                            dualgun.transform.GetChild(5).gameObject.SetActive(true);
                         }
 
                         if (rrevtype.Value == GunType.Pierce)
                         {
-                            bluetc.transform.GetChild(0).gameObject.SetActive(true);
-                            bluetc.transform.GetChild(2).gameObject.SetActive(false);
-                            bluetc.transform.GetChild(4).gameObject.SetActive(false);
+                            dualgun.transform.GetChild(0).gameObject.SetActive(true);
+                            dualgun.transform.GetChild(2).gameObject.SetActive(false);
+                            dualgun.transform.GetChild(4).gameObject.SetActive(false);
                         }
                         if (rrevtype.Value == GunType.Marksman)
                         {
-                            bluetc.transform.GetChild(0).gameObject.SetActive(false);
-                            bluetc.transform.GetChild(2).gameObject.SetActive(true);
-                            bluetc.transform.GetChild(4).gameObject.SetActive(false);
+                            dualgun.transform.GetChild(0).gameObject.SetActive(false);
+                            dualgun.transform.GetChild(2).gameObject.SetActive(true);
+                            dualgun.transform.GetChild(4).gameObject.SetActive(false);
                         }
                         if (rrevtype.Value == GunType.Sharpshooter)
                         {
-                            bluetc.transform.GetChild(0).gameObject.SetActive(false);
-                            bluetc.transform.GetChild(2).gameObject.SetActive(false);
-                            bluetc.transform.GetChild(4).gameObject.SetActive(true);
+                            dualgun.transform.GetChild(0).gameObject.SetActive(false);
+                            dualgun.transform.GetChild(2).gameObject.SetActive(false);
+                            dualgun.transform.GetChild(4).gameObject.SetActive(true);
                         }
 
                         int pos = 0;
@@ -231,22 +231,22 @@ namespace BringBackDualGun
                         else pos = slotpos.Value;
 
                         // When the slider moves, the gun is no longer at the expected index, so it
-                        // is torn down; the next frame sees bluetc as null and MakeGun rebuilds it
+                        // is torn down; the next frame sees dualgun as null and MakeGun rebuilds it
                         // at the new position.
-                        if (GunControl.instance.slots[slot - 1][pos] != bluetc)
+                        if (GunControl.instance.slots[slot - 1][pos] != dualgun)
                         {
                             // Every collection MakeGun added the gun to is cleared before Destroy,
                             // so GunControl and StyleHUD hold no reference to a destroyed object.
-                            GunControl.Instance.slots[slot - 1].Remove(bluetc);
-                            GunControl.Instance.allWeapons.Remove(bluetc);
-                            GunControl.Instance.slotDict.Remove(bluetc);
-                            StyleHUD.Instance.weaponFreshness.Remove(bluetc);
+                            GunControl.Instance.slots[slot - 1].Remove(dualgun);
+                            GunControl.Instance.allWeapons.Remove(dualgun);
+                            GunControl.Instance.slotDict.Remove(dualgun);
+                            StyleHUD.Instance.weaponFreshness.Remove(dualgun);
                             if (!canswitchstate)
                             {
                                 FistControl.Instance.forceNoHold -= 1;
                                 canswitchstate = true;
                             }
-                            Destroy(bluetc);
+                            Destroy(dualgun);
                         }
                     }
                     if (greentc == null) greentc = new GameObject();
@@ -254,19 +254,19 @@ namespace BringBackDualGun
                 {
                     // With the mod toggled off, the gun is removed from the same collections
                     // MakeGun filled and then destroyed.
-                    if (bluetc != null)
+                    if (dualgun != null)
                     {
                         int slot = 1;
-                        GunControl.Instance.slots[slot - 1].Remove(bluetc);
-                        GunControl.Instance.allWeapons.Remove(bluetc);
-                        GunControl.Instance.slotDict.Remove(bluetc);
-                        StyleHUD.Instance.weaponFreshness.Remove(bluetc);
+                        GunControl.Instance.slots[slot - 1].Remove(dualgun);
+                        GunControl.Instance.allWeapons.Remove(dualgun);
+                        GunControl.Instance.slotDict.Remove(dualgun);
+                        StyleHUD.Instance.weaponFreshness.Remove(dualgun);
                         if (!canswitchstate)
                         {
                             FistControl.Instance.forceNoHold -= 1;
                             canswitchstate = true;
                         }
-                        Destroy(bluetc);
+                        Destroy(dualgun);
                     }
                 }
             }

@@ -49,9 +49,9 @@ public class PluginTests
         Play("switch 1", "switch 1", "switch 1", "frames 60");
     }
 
-    static Revolver Hand(string name) => WeaponMakerScript.bluetc.transform.Cast<Transform>().Single(t => t.name == name).GetComponent<Revolver>();
+    static Revolver Hand(string name) => WeaponMakerScript.dualgun.transform.Cast<Transform>().Single(t => t.name == name).GetComponent<Revolver>();
 
-    static int[] ActiveHands() => Enumerable.Range(0, 6).Where(i => WeaponMakerScript.bluetc.transform.GetChild(i).gameObject.activeSelf).ToArray();
+    static int[] ActiveHands() => Enumerable.Range(0, 6).Where(i => WeaponMakerScript.dualgun.transform.GetChild(i).gameObject.activeSelf).ToArray();
 
     // Destroyed, and out of the four collections that MakeGun fills.
     static void AssertTornDown(GameObject gun)
@@ -117,7 +117,7 @@ public class PluginTests
         {
             Level("set Revolvers slot position=" + position);
             var gc = GunControl.Instance;
-            var dual = WeaponMakerScript.bluetc;
+            var dual = WeaponMakerScript.dualgun;
             Assert.Equal("Revolver Dual 1(Clone)", dual.name);
             Assert.Equal(4, gc.slots[0].Count);
             Assert.Equal(index, gc.slots[0].IndexOf(dual));
@@ -164,11 +164,11 @@ public class PluginTests
     {
         Level();
         var gc = GunControl.Instance;
-        var old = WeaponMakerScript.bluetc;
+        var old = WeaponMakerScript.dualgun;
         Play("set Revolvers slot position=0", "frames 2");
         AssertTornDown(old);
         Assert.Equal(4, gc.slots[0].Count);
-        Assert.Equal(0, gc.slots[0].IndexOf(WeaponMakerScript.bluetc));
+        Assert.Equal(0, gc.slots[0].IndexOf(WeaponMakerScript.dualgun));
     }
 
     [Fact]
@@ -176,12 +176,12 @@ public class PluginTests
     {
         Level();
         var gc = GunControl.Instance;
-        var old = WeaponMakerScript.bluetc;
+        var old = WeaponMakerScript.dualgun;
         Play("set Mod enabled=false", "frames 1");
         AssertTornDown(old);
         Assert.Equal(3, gc.slots[0].Count);
         Play("set Mod enabled=true", "frames 2");
-        Assert.Equal(3, gc.slots[0].IndexOf(WeaponMakerScript.bluetc));
+        Assert.Equal(3, gc.slots[0].IndexOf(WeaponMakerScript.dualgun));
         Assert.Equal(4, gc.allWeapons.Count);
     }
 
@@ -276,7 +276,7 @@ public class PluginTests
         Assert.False(sharpshooter.twirlRecovery);
         Assert.Equal(0f, sharpshooter.latestTwirlRotation);
         Assert.Contains(lateUpdates, call => call.revolver == Hand("Revolver Pierce Left"));
-        Assert.DoesNotContain(lateUpdates, call => call.ran && call.revolver.transform.parent == WeaponMakerScript.bluetc.transform);
+        Assert.DoesNotContain(lateUpdates, call => call.ran && call.revolver.transform.parent == WeaponMakerScript.dualgun.transform);
     }
 
     [Fact]
