@@ -379,18 +379,18 @@ namespace BringBackDualGun
                     }
                     if (shotType == 1)
                     {
-                        GameObject gameObject = Object.Instantiate<GameObject>(__instance.revolverBeam, __instance.cc.transform.position, __instance.cc.transform.rotation);
+                        GameObject beamObject = Object.Instantiate<GameObject>(__instance.revolverBeam, __instance.cc.transform.position, __instance.cc.transform.rotation);
                         if ((bool)__instance.targeter.CurrentTarget && __instance.targeter.IsAutoAimed)
                         {
-                            gameObject.transform.LookAt(__instance.targeter.CurrentTarget.bounds.center);
+                            beamObject.transform.LookAt(__instance.targeter.CurrentTarget.bounds.center);
                         }
-                        RevolverBeam component = gameObject.GetComponent<RevolverBeam>();
-                        component.sourceWeapon = __instance.gc.currentWeapon;
-                        component.alternateStartPoint = __instance.gunBarrel.transform.position;
-                        component.gunVariation = __instance.gunVariation;
+                        RevolverBeam beam = beamObject.GetComponent<RevolverBeam>();
+                        beam.sourceWeapon = __instance.gc.currentWeapon;
+                        beam.alternateStartPoint = __instance.gunBarrel.transform.position;
+                        beam.gunVariation = __instance.gunVariation;
                         if (__instance.anim.GetCurrentAnimatorStateInfo(0).IsName("PickUp"))
                         {
-                            component.quickDraw = true;
+                            beam.quickDraw = true;
                         }
                         __instance.currentGunShot = UnityEngine.Random.Range(0, __instance.gunShots.Length);
                         __instance.gunAud.clip = __instance.gunShots[__instance.currentGunShot];
@@ -402,25 +402,25 @@ namespace BringBackDualGun
                     }
                     else if (shotType == 2)
                     {
-                        GameObject gameObject2 = Object.Instantiate<GameObject>(__instance.revolverBeamSuper, __instance.cc.transform.position, __instance.cc.transform.rotation);
+                        GameObject superBeamObject = Object.Instantiate<GameObject>(__instance.revolverBeamSuper, __instance.cc.transform.position, __instance.cc.transform.rotation);
                         if ((bool)__instance.targeter.CurrentTarget && __instance.targeter.IsAutoAimed)
                         {
-                            gameObject2.transform.LookAt(__instance.targeter.CurrentTarget.bounds.center);
+                            superBeamObject.transform.LookAt(__instance.targeter.CurrentTarget.bounds.center);
                         }
-                        RevolverBeam component2 = gameObject2.GetComponent<RevolverBeam>();
-                        component2.sourceWeapon = __instance.gc.currentWeapon;
-                        component2.alternateStartPoint = __instance.gunBarrel.transform.position;
-                        component2.gunVariation = __instance.gunVariation;
+                        RevolverBeam superBeam = superBeamObject.GetComponent<RevolverBeam>();
+                        superBeam.sourceWeapon = __instance.gc.currentWeapon;
+                        superBeam.alternateStartPoint = __instance.gunBarrel.transform.position;
+                        superBeam.gunVariation = __instance.gunVariation;
                         // Ricochets scale with charge: one per 25 points, capped at 3. Example: a
                         // charge of 80 gives floor(3.2), which is 3.
                         if (__instance.gunVariation == 2)
                         {
-                            component2.ricochetAmount = Mathf.Min(3, Mathf.FloorToInt(__instance.pierceShotCharge / 25f));
+                            superBeam.ricochetAmount = Mathf.Min(3, Mathf.FloorToInt(__instance.pierceShotCharge / 25f));
                         }
                         __instance.pierceShotCharge = 0f;
                         if (__instance.anim.GetCurrentAnimatorStateInfo(0).IsName("PickUp"))
                         {
-                            component2.quickDraw = true;
+                            superBeam.quickDraw = true;
                         }
                         __instance.pierceReady = false;
                         __instance.pierceCharge = 0f;
@@ -516,17 +516,17 @@ namespace BringBackDualGun
                             {
                                 __instance.pierceCharge = 100f;
                             }
-                            float num = 1f;
+                            float chargeMultiplier = 1f;
                             if (__instance.altVersion)
                             {
-                                num = 0.5f;
+                                chargeMultiplier = 0.5f;
                             }
-                            // The test adds the full 40 while the add is scaled by num, so the alt
-                            // version charges at 20 per second but still snaps to 100 on the same
-                            // frame as the normal one would.
+                            // The test adds the full 40 while the add is scaled by chargeMultiplier,
+                            // so the alt version charges at 20 per second but still snaps to 100 on
+                            // the same frame as the normal one would.
                             if (__instance.pierceCharge + 40f * Time.deltaTime < 100f)
                             {
-                                __instance.pierceCharge += 40f * Time.deltaTime * num;
+                                __instance.pierceCharge += 40f * Time.deltaTime * chargeMultiplier;
                             }
                             else
                             {
@@ -605,7 +605,7 @@ namespace BringBackDualGun
                             // Fill rate of pierceShotCharge per second: 175 for variation 0, 750
                             // for an alt variation 2, 150 otherwise. Example: at 150, charging
                             // from 0 to 100 takes about 0.67 s.
-                            float num2 = (__instance.gunVariation == 0 ? 175 : (__instance.altVersion ? 750 : 150));
+                            float pierceShotChargeRate = (__instance.gunVariation == 0 ? 175 : (__instance.altVersion ? 750 : 150));
                             // A charged shot fires when Fire2 is released or Fire1 is pressed
                             // while charge is held. Variation 0 needs a full 100; the others need
                             // at least 25, one twirl level.
@@ -642,9 +642,9 @@ namespace BringBackDualGun
                                     __instance.latestTwirlRotation = 0f;
                                 }
                                 __instance.chargingPierce = true;
-                                if (__instance.pierceShotCharge + num2 * Time.deltaTime < 100f)
+                                if (__instance.pierceShotCharge + pierceShotChargeRate * Time.deltaTime < 100f)
                                 {
-                                    __instance.pierceShotCharge += num2 * Time.deltaTime;
+                                    __instance.pierceShotCharge += pierceShotChargeRate * Time.deltaTime;
                                 }
                                 else
                                 {
@@ -659,9 +659,9 @@ namespace BringBackDualGun
                                     __instance.twirlRecovery = true;
                                 }
                                 __instance.chargingPierce = false;
-                                if (__instance.pierceShotCharge - num2 * Time.deltaTime > 0f)
+                                if (__instance.pierceShotCharge - pierceShotChargeRate * Time.deltaTime > 0f)
                                 {
-                                    __instance.pierceShotCharge -= num2 * Time.deltaTime;
+                                    __instance.pierceShotCharge -= pierceShotChargeRate * Time.deltaTime;
                                 }
                                 else
                                 {
