@@ -76,8 +76,7 @@ namespace BringBackDualGun
         /// </summary>
         public Vector3 Shake(Vector3 originpos, Vector3 pos, float shakeamt)
         {
-            Vector3 shakepos = Vector3.zero;
-            shakepos = pos + new Vector3(UnityEngine.Random.Range(-shakeamt, shakeamt), UnityEngine.Random.Range(-shakeamt, shakeamt),
+            Vector3 shakepos = pos + new Vector3(UnityEngine.Random.Range(-shakeamt, shakeamt), UnityEngine.Random.Range(-shakeamt, shakeamt),
                 UnityEngine.Random.Range(-shakeamt, shakeamt));
             shakepos = new Vector3(Mathf.Clamp(shakepos.x, originpos.x - 0.01f, originpos.x + 0.01f),
                 Mathf.Clamp(shakepos.y, originpos.y - 0.01f, originpos.y + 0.01f), Mathf.Clamp(shakepos.z, originpos.z - 0.01f, originpos.z + 0.01f));
@@ -119,7 +118,7 @@ namespace BringBackDualGun
                 // FetchFromBundle has to match.
                 for (int i = 0; tcbundle != null && i < tcbundle.GetAllAssetNames().Length; i++)
                 {
-                    Log(tcbundle.GetAllAssetNames()[i].ToString(), 1);
+                    Log(tcbundle.GetAllAssetNames()[i], 1);
                 }
             }
         }
@@ -287,9 +286,7 @@ namespace BringBackDualGun
         {
             if (GunControl.Instance != null && StyleHUD.Instance != null && GunControl.Instance.enabled && StyleHUD.Instance.enabled)
             {
-                GameObject gun = null;
-
-                gun = Instantiate(slot == 1 ? 
+                GameObject gun = Instantiate(slot == 1 ? 
                     FetchFromBundle<GameObject>("revolver dual 1.prefab", autofill: true)
                     : FetchFromBundle<GameObject>("shotgun dual.prefab", autofill: true)
                     );
@@ -380,7 +377,7 @@ namespace BringBackDualGun
                     if (shotType == 1)
                     {
                         GameObject beamObject = Object.Instantiate<GameObject>(__instance.revolverBeam, __instance.cc.transform.position, __instance.cc.transform.rotation);
-                        if ((bool)__instance.targeter.CurrentTarget && __instance.targeter.IsAutoAimed)
+                        if (__instance.targeter.CurrentTarget && __instance.targeter.IsAutoAimed)
                         {
                             beamObject.transform.LookAt(__instance.targeter.CurrentTarget.bounds.center);
                         }
@@ -403,7 +400,7 @@ namespace BringBackDualGun
                     else if (shotType == 2)
                     {
                         GameObject superBeamObject = Object.Instantiate<GameObject>(__instance.revolverBeamSuper, __instance.cc.transform.position, __instance.cc.transform.rotation);
-                        if ((bool)__instance.targeter.CurrentTarget && __instance.targeter.IsAutoAimed)
+                        if (__instance.targeter.CurrentTarget && __instance.targeter.IsAutoAimed)
                         {
                             superBeamObject.transform.LookAt(__instance.targeter.CurrentTarget.bounds.center);
                         }
@@ -868,7 +865,7 @@ namespace BringBackDualGun
                         {
                             // Each panel shows its own 100-point share. Example: 150 charge fills
                             // panel 0 (1.5, full) and panel 1 half (0.5).
-                            __instance.coinPanels[i].fillAmount = __instance.coinCharge / 100f - (float)i;
+                            __instance.coinPanels[i].fillAmount = __instance.coinCharge / 100f - i;
                         }
                         if (__instance.coinPanels[i].fillAmount < 1f)
                         {
@@ -889,7 +886,7 @@ namespace BringBackDualGun
                                 {
                                     __instance.screenAud = __instance.GetComponentInChildren<Canvas>().GetComponent<AudioSource>();
                                 }
-                                __instance.screenAud.pitch = 1f + (float)i / 2f;
+                                __instance.screenAud.pitch = 1f + i / 2f;
                                 __instance.screenAud.Play();
                                 __instance.coinPanelsCharged[i] = true;
                             }
