@@ -37,21 +37,21 @@ namespace BringBackDualGun
         /// <summary>
         /// Blocks the calling thread until the Addressables load finishes.
         /// </summary>
-        public static Type Fetch<Type>(string name)
+        public static T Fetch<T>(string name)
         {
-            return Addressables.LoadAssetAsync<Type>(name).WaitForCompletion();
+            return Addressables.LoadAssetAsync<T>(name).WaitForCompletion();
         }
 
         /// <summary>
         /// With autofill the name is prefixed with the bundle's asset folder; without it the caller
         /// must pass the full lowercase asset path.
         /// </summary>
-        public static Type FetchFromBundle<Type>(string name, bool autofill = false) where Type : UnityEngine.Object
+        public static T FetchFromBundle<T>(string name, bool autofill = false) where T : UnityEngine.Object
         {
             if (!autofill)
-                return tcbundle.LoadAsset<Type>(name);
+                return tcbundle.LoadAsset<T>(name);
             else
-                return tcbundle.LoadAsset<Type>("assets/formods/bringbackdualpistol/" + name);
+                return tcbundle.LoadAsset<T>("assets/formods/bringbackdualpistol/" + name);
         }
         /// <summary>
         /// Sets the layer on the object and on every descendant. GetComponentInChildren includes
