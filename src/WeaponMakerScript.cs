@@ -809,7 +809,7 @@ namespace BringBackDualGun
                             {
                                 __instance.latestTwirlRotation -= 360f;
                             }
-                            __instance.twirlBone.localRotation = Quaternion.Euler(__instance.twirlBone.localRotation.eulerAngles + ((__instance.altVersion ? Vector3.forward : Vector3.forward) * __instance.latestTwirlRotation));
+                            __instance.twirlBone.localRotation = Quaternion.Euler(__instance.twirlBone.localRotation.eulerAngles + Vector3.forward * __instance.latestTwirlRotation);
                         }
                         __instance.anim.SetFloat("TwirlSpeed", __instance.twirlLevel / 3f);
                         // In the air with a delayed weapon, spinning pushes the player upward at
